@@ -1,0 +1,3 @@
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.Exception
+{
+}
