@@ -115,7 +115,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 int hashCode = MonitorGroup != null ? MonitorGroup.GetHashCode() : 0;
                 hashCode = (hashCode * 397) ^ (Source != null ? Source.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (ProcessName != null ? ProcessName.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ ProcessName.GetHashCode();
+                hashCode = (hashCode * 397) ^ Latency.GetHashCode();
                 hashCode = (hashCode * 397) ^ Jitter.GetHashCode();
                 hashCode = (hashCode * 397) ^ (NetworkNameHash != null ? NetworkNameHash.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ LastRecordedTime.GetHashCode();
