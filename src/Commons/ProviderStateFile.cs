@@ -15,7 +15,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
         public string ReadFile()
         {
             _file.Refresh();
-            return _file.Exists ? _file.ReadLineWithPermission(true, false) : null;
+            return _file.Exists ? _file.ReadLineWithPermission(false, false) : null;
         }
 
         public void WriteToFile(string contents)
