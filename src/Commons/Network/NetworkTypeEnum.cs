@@ -1,6 +1,4 @@
 using IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper;
-using System.ComponentModel;
-using System.Reflection;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Network
 {
@@ -16,9 +14,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Network
     {
         public static string GetDescription(this NetworkTypeEnum networkType, ILog log)
         {
-            DescriptionAttribute description = typeof(NetworkTypeEnum).GetField(networkType.ToString())?.GetCustomAttribute<DescriptionAttribute>();
-            log?.Debug($"Network type '{networkType}' described as '{description?.Description ?? networkType.ToString()}'");
-            return description?.Description ?? networkType.ToString();
+            return networkType.ToString();
         }
     }
 }
