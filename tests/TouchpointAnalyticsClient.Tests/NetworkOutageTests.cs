@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -103,30 +104,39 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         {
             string root = TestEnvironment.Prepare(new JObject { ["MinDisconnectionTime"] = "00:00:03" });
             Directory.CreateDirectory(TouchpointAnalyticsClientConstants.NetworkOutageFinalPayloadData);
-            Func<uint, string> writePayload = disconnectionTime =>
+            Func<uint, int, string> writePayload = (disconnectionTime, minutesAgo) =>
             {
                 string path = FinalPayload(Guid.NewGuid());
                 File.WriteAllText(path, new NetworkOutageDataClass { AdpaterName = "eth0", DisconnectionTime = disconnectionTime }.ConvertToJObject().ToString());
-                File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-1));
+                File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-minutesAgo));
                 return path;
             };
-            string[] firstFiles = { writePayload(5000), writePayload(3000) };
+            string[] firstFiles = { writePayload(5000, 1), writePayload(3000, 1) };
+            string stillWritten = writePayload(7000, 1);
             NetworkOutageProvider provider = new NetworkOutageProvider();
             ProviderStateFile stateFile = new ProviderStateFile(Path.Combine(root, "NetworkOutage.state"));
             ListCollector first = new ListCollector();
-
-            provider.CollectNewDataClasses(stateFile, first);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            using (new FileStream(stillWritten, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                provider.CollectNewDataClasses(stateFile, first);
+            }
+            CultureInfo.CurrentCulture = culture;
 
             Assert.Equal(new uint[] { 5000 }, first.Collected.Cast<NetworkOutageDataClass>().Select(x => x.DisconnectionTime));
             Assert.DoesNotContain(firstFiles, File.Exists);
+            Assert.True(File.Exists(stillWritten));
 
-            string olderThanLastScan = writePayload(6000);
+            string olderThanLastScan = writePayload(6000, 2);
+            writePayload(4000, 0);
             ListCollector second = new ListCollector();
 
             provider.CollectNewDataClasses(stateFile, second);
 
-            Assert.Empty(second.Collected);
+            Assert.Equal(new uint[] { 7000, 4000 }, second.Collected.Cast<NetworkOutageDataClass>().Select(x => x.DisconnectionTime));
             Assert.False(File.Exists(olderThanLastScan));
+            Assert.Empty(Directory.GetFiles(TouchpointAnalyticsClientConstants.NetworkOutageFinalPayloadData));
         }
     }
 }

@@ -37,6 +37,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         {
             // variables
             var outageDataClasses = new System.Collections.Generic.List<NetworkOutageDataClass>();
+            var nextNetworkOutageDatetime = DateTime.Now;
 
             try
             {
@@ -118,8 +119,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     }
                     catch (Exception e)
                     {
-                        // A failure here leaves the file in place, so it is tried again on the
-                        // next scan if its write time is still after the cutoff.
+                        // A failure here leaves the file in place and keeps the next cutoff at or
+                        // before its write time, so it is tried again on the next scan.
+                        nextNetworkOutageDatetime = finalPayloadDataFile?.LastWriteTime < nextNetworkOutageDatetime ? finalPayloadDataFile.LastWriteTime : nextNetworkOutageDatetime;
                         LOG.Warn(string.Format("Error while processing '{0}' :: {1}", finalPayloadDataFile, e.Message));
                     }
                 }
@@ -132,8 +134,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
             }
             finally
             {
-                // record the timestamp after the outage data was sent
-                WriteLastNetworkOutageDatetime(providerStateFile, DateTime.Now);
+                // record when this scan started, so files written during it are read by the next one
+                WriteLastNetworkOutageDatetime(providerStateFile, nextNetworkOutageDatetime);
             }
 
             // send data to collector (unless we didn't find data)
@@ -175,7 +177,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
             try
             {
                 dateTime = (dateTime ?? DateTime.Now); // by default: now
-                providerStateFile?.WriteToFile(dateTime.Value.ToString(Cached_File_DateTime_Format));
+                providerStateFile?.WriteToFile(dateTime.Value.ToString(Cached_File_DateTime_Format, CultureInfo.InvariantCulture));
             }
             catch (Exception ex)
             {
