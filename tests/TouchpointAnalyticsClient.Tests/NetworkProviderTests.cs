@@ -83,6 +83,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                         new object[] { record.SignalStrength, record.Security, record.TxRate, record.RxRate, record.Channel, record.NetworkEncryption, record.RadioType });
                 }
             }
+
+            TestEnvironment.WriteStubData(root, "wlan.json", new JArray());
+
+            Assert.All(Collect(root), x => Assert.Equal("NotConnected", x.NetworkState));
         }
     }
 }

@@ -142,8 +142,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         private void GetWifiInfo(NetworkDataClass ndc)
         {
             var wca = GetCurrentWirelessConnection(ndc.Description);
-            // Null only when the matching WLAN interface exists but is not connected; an interface
-            // with no match returns default attributes and is still marked Connected.
+            // Null when no WLAN interface matches or the matching one is not connected.
             if (wca == null)
             {
                 return;
@@ -285,14 +284,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
             return wlanInterface;
         }
         /// <summary>
-        /// Returns empty default attributes when no interface matches or reading the connection
-        /// fails; callers only see null when the matching interface is not connected.
+        /// Returns null when no interface matches, the matching interface or its current
+        /// connection is not connected, or reading the connection fails.
         /// </summary>
         private WlanConnectionAttributes? GetCurrentWirelessConnection(string networkDescription)
         {
             // get wireless connection informations
             WlanClient client = new WlanClient();
-            WlanConnectionAttributes connection = new WlanConnectionAttributes();
+            WlanConnectionAttributes? connection = null;
 
             foreach (WlanClient.WlanInterface wlanIface in client.Interfaces)
             {

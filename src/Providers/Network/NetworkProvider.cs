@@ -310,12 +310,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         /// Returns null as soon as the interface with this exact description is found in any state
         /// other than Connected. When it is connected, the attributes are kept only if
         /// CurrentConnection itself also reports Connected, and a failure reading them is logged as
-        /// a warning.
+        /// a warning. Without such attributes, including when no interface matches, it returns null.
         /// </summary>
         private Wlan.WlanConnectionAttributes? GetCurrentWirelessConnection(string networkDescription)
         {
             WlanClient centro = new WlanClient();
-            Wlan.WlanConnectionAttributes wlanAttributes = default;
+            Wlan.WlanConnectionAttributes? wlanAttributes = null;
             foreach (WlanClient.WlanInterface wlanInterface in centro.Interfaces)
             {
                 if (!wlanInterface.InterfaceDescription.Equals(networkDescription))
