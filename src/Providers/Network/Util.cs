@@ -19,7 +19,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         /// </summary>
         internal static string GetRadioType()
         {
-            Process process = new Process()
+            using Process process = new Process()
             {
                 StartInfo =
                 {
