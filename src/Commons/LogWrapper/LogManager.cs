@@ -27,7 +27,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.LogWrapper
         private static log4net.Repository.ILoggerRepository Configure()
         {
             log4net.Repository.ILoggerRepository repository = log4net.LogManager.GetRepository(typeof(LogManager).Assembly);
-            log4net.Layout.PatternLayout layout = new log4net.Layout.PatternLayout("%date %-5level %logger{1} - %message%newline%exception");
+            log4net.Layout.PatternLayout layout = new log4net.Layout.PatternLayout("%date %-5level %logger - %message%newline%exception");
             log4net.Appender.ConsoleAppender appender = new log4net.Appender.ConsoleAppender { Target = log4net.Appender.ConsoleAppender.ConsoleError, Layout = layout, Threshold = log4net.Core.Level.Info };
             appender.ActivateOptions();
             log4net.Config.BasicConfigurator.Configure(repository, appender);
