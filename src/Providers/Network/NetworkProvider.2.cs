@@ -46,7 +46,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
             LOG.Debug("Querying Network interfaces...");
             NetworkDataClass networkDataClass;
             List <NetworkDataClass> networkDataClasses = new List<NetworkDataClass>();
-            // May return null when WMI enumeration fails; GetNetworkAdopterDataInfo then marks
+            // May return null when WMI enumeration fails; GetNetworkAdapterDataInfo then marks
             // every interface with PnPDeviceId "Unknown".
             List<NetworkAdapterData> networkAdapterData =  GetNetworkAdapter();
 
@@ -67,7 +67,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 // Speed can be -1 for some interfaces, so it is clamped to 0.
                 networkDataClass.NominalSpeed = Math.Max(0, ni.Speed);
                 // Win32_NetworkAdapter
-                Util.GetNetworkAdopterDataInfo(networkAdapterData, ref networkDataClass);
+                Util.GetNetworkAdapterDataInfo(networkAdapterData, ref networkDataClass);
 
                 IPv4InterfaceStatistics stats =  ni.GetIPv4Statistics();
                 networkDataClass.BytesReceived = stats.BytesReceived;
@@ -411,7 +411,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
 
                     string name = nw_adopter_reader.ReadString("Name");
                     // Names are trimmed and lowercased so they match the interface descriptions,
-                    // which are normalised the same way in GetNetworkAdopterDataInfo.
+                    // which are normalised the same way in GetNetworkAdapterDataInfo.
                     aData.Name = !string.IsNullOrEmpty(name) ? name.Trim().ToLower() : name;
 
                     aData.PnPDeviceId = nw_adopter_reader.ReadString("PNPDeviceID");

@@ -89,7 +89,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 networkDataClass.NominalSpeed = Math.Max(0, networkInterface.Speed);
                 // Copies the matching WMI adapter fields into the record by ref; because
                 // GetNetworkAdapter can return null, this helper may receive a null list.
-                Util.GetNetworkAdopterDataInfo(networkAdapters, ref networkDataClass);
+                Util.GetNetworkAdapterDataInfo(networkAdapters, ref networkDataClass);
 
                 IPv4InterfaceStatistics interfaceStats = networkInterface.GetIPv4Statistics();
                 networkDataClass.BytesReceived = interfaceStats.BytesReceived;

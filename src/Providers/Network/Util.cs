@@ -48,13 +48,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         /// against Win32_NetworkAdapter Name; when nothing matches, only PnPDeviceId is set, to
         /// "Unknown".
         /// </summary>
-        internal static void GetNetworkAdopterDataInfo(List<NetworkAdapterData> data, ref NetworkDataClass ndc)
+        internal static void GetNetworkAdapterDataInfo(List<NetworkAdapterData> data, ref NetworkDataClass ndc)
         {
             string description=ndc.Description;
             if (data == null || string.IsNullOrEmpty(description))
             {
                 ndc.PnPDeviceId = "Unknown";
-                string log = "GetNetworkAdopterDataInfo::Parameter validation failed so returning." +
+                string log = "GetNetworkAdapterDataInfo::Parameter validation failed so returning." +
                                "Description : " + description;
                 LOG.Debug(log);
                 return;
@@ -77,13 +77,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 else
                 {
                     ndc.PnPDeviceId = "Unknown";
-                    LOG.Debug("Mismatch found between win32_NetworkAdopter & Network Interface data.");
+                    LOG.Debug("Mismatch found between Win32_NetworkAdapter & Network Interface data.");
                 }
             }
             catch (Exception ex)
             {
                 ndc.PnPDeviceId = "Unknown";
-                LOG.Warn("Exception in GetNetworkAdopterDataInfo", ex);
+                LOG.Warn("Exception in GetNetworkAdapterDataInfo", ex);
             }
         }
     }
