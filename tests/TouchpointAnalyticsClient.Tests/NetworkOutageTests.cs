@@ -71,7 +71,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 Assert.False(File.Exists(snapshot));
                 NetworkOutageDataClass payload = JsonConvert.DeserializeObject<NetworkOutageDataClass>(File.ReadAllText(FinalPayload(transactionId)));
                 Assert.Equal(new object[] { adapterName, 5000u, 2u, new NetworkAdapterDataExtractorV2(null, null).GetSsidSha256Hash("office") },
-                    new object[] { payload.AdpaterName, payload.DisconnectionTime, payload.DisconnectionCode, payload.NetworkNameSha256Hash });
+                    new object[] { payload.AdapterName, payload.DisconnectionTime, payload.DisconnectionCode, payload.NetworkNameSha256Hash });
             }
             finally
             {
@@ -88,7 +88,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             DateTime disconnected = DateTime.Now;
             string snapshot = Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageSnapshotData, shortOutage + ".dat");
             Directory.CreateDirectory(Path.GetDirectoryName(snapshot));
-            File.WriteAllText(snapshot, JsonConvert.SerializeObject(new NetworkOutageDataClass { AdpaterName = "eth0", DateTime = disconnected }, Formatting.Indented));
+            File.WriteAllText(snapshot, JsonConvert.SerializeObject(new NetworkOutageDataClass { AdapterName = "eth0", DateTime = disconnected }, Formatting.Indented));
             Guid noSnapshot = Guid.NewGuid();
 
             monitor.ProcessMessage(Connected(shortOutage, disconnected.AddSeconds(3)));
@@ -107,7 +107,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Func<uint, int, string> writePayload = (disconnectionTime, minutesAgo) =>
             {
                 string path = FinalPayload(Guid.NewGuid());
-                File.WriteAllText(path, new NetworkOutageDataClass { AdpaterName = "eth0", DisconnectionTime = disconnectionTime }.ConvertToJObject().ToString());
+                File.WriteAllText(path, new NetworkOutageDataClass { AdapterName = "eth0", DisconnectionTime = disconnectionTime }.ConvertToJObject().ToString());
                 File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-minutesAgo));
                 return path;
             };

@@ -31,7 +31,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         public const string DataClassKey = "7.63";
 
         [JsonProperty("1")]
-        public string AdpaterName { get; set; }
+        public string AdapterName { get; set; }
 
         [JsonProperty("2")]
         public string Type { get; set; }
@@ -73,12 +73,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         protected bool Equals(NetworkOutageDataClass obj)
         {
             // DateTime is not compared, so records differing only in event time are equal.
-            return AdpaterName == obj.AdpaterName && Type == obj.Type && Description == obj.Description && NetworkName == obj.NetworkName && NetworkNameSha256Hash == obj.NetworkNameSha256Hash && NetworkType == obj.NetworkType && PnPDeviceId == obj.PnPDeviceId && DisconnectionTime == obj.DisconnectionTime && DisconnectionCode == obj.DisconnectionCode;
+            return AdapterName == obj.AdapterName && Type == obj.Type && Description == obj.Description && NetworkName == obj.NetworkName && NetworkNameSha256Hash == obj.NetworkNameSha256Hash && NetworkType == obj.NetworkType && PnPDeviceId == obj.PnPDeviceId && DisconnectionTime == obj.DisconnectionTime && DisconnectionCode == obj.DisconnectionCode;
         }
 
         public override int GetHashCode()
         {
-            unchecked {var hashCode = -1088571613;hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(AdpaterName);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(Type);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(Description);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(NetworkName);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(NetworkNameSha256Hash);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(NetworkType);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(PnPDeviceId);hashCode = (hashCode * -1521134295) + DisconnectionTime.GetHashCode();hashCode = (hashCode * -1521134295) + DisconnectionCode.GetHashCode();return hashCode; }
+            unchecked {var hashCode = -1088571613;hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(AdapterName);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(Type);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(Description);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(NetworkName);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(NetworkNameSha256Hash);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(NetworkType);hashCode = (hashCode * -1521134295) + EqualityComparer<string>.Default.GetHashCode(PnPDeviceId);hashCode = (hashCode * -1521134295) + DisconnectionTime.GetHashCode();hashCode = (hashCode * -1521134295) + DisconnectionCode.GetHashCode();return hashCode; }
         }
 
         public override bool Equals(object obj)
@@ -96,7 +96,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
             // instead.
             try {
                 sb.AppendLine("Network outage Connection information");
-                sb.AppendLine("   AdapterName             :: " + AdpaterName);
+                sb.AppendLine("   AdapterName             :: " + AdapterName);
                 sb.AppendLine("   AdapterType             :: " + Type);
                 sb.AppendLine("   AdapterDescription      :: " + Description);
                 sb.AppendLine("   SSIDName                :: " + NetworkName);
@@ -242,7 +242,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                         NetworkName = isWiFiOk ? officeResult?.SSID : null, 
                         Description = adapter.Description, 
                         NetworkNameSha256Hash = networkAdapterDataExtractorV2.GetSsidSha256Hash(ssid), 
-                        AdpaterName = adapter.Name, 
+                        AdapterName = adapter.Name, 
                         Type = adapter.NetworkInterfaceType.ToString(), 
                         DateTime = eventTime, 
                         DisconnectionCode = eventModel.ConnectivityCode, 
