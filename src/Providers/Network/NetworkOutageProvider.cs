@@ -26,7 +26,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         private const string Cached_File_DateTime_Format = "yyyyMMdd'T'HHmmss";
 
         private static readonly ILog LOG = LogManager.GetLogger(typeof(NetworkOutageProvider));
-        private static readonly IEventLog _logManager = EventLogManager.GetEventLogWrapper(typeof(NetworkOutageProvider));
+        private static readonly IEventLog _eventLog = EventLogManager.GetEventLogWrapper(typeof(NetworkOutageProvider));
 
         public override string Name => "NetworkOutage";
 
@@ -44,14 +44,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 var finalPayloadDataFolderPath = new DirectoryInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageFinalPayloadData));
                 var isFolderExists = finalPayloadDataFolderPath != null && finalPayloadDataFolderPath.Exists;
                 LOG.Debug(string.Format("'{0}' file found :: [{1}]", finalPayloadDataFolderPath, isFolderExists));
-                _logManager.LogWindowsEventWarning(string.Format("OutageFpayLoadDir found :: {0}", finalPayloadDataFolderPath), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
+                _eventLog.LogWindowsEventWarning(string.Format("OutageFpayLoadDir found :: {0}", finalPayloadDataFolderPath), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
                 if (!isFolderExists)
                     return;
 
                 // GetFiles is not recursive, so outage files in subfolders are ignored.
                 var finalPayloadDataFiles = (finalPayloadDataFolderPath.GetFiles() ?? new FileInfo[0]).ToList();
                 LOG.Debug(string.Format("Network-Outage files found :: {0}", finalPayloadDataFiles?.Count() > 0));
-                _logManager.LogWindowsEventWarning(string.Format("Network-Outage files found :: {0}", finalPayloadDataFiles?.Count() > 0), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
+                _eventLog.LogWindowsEventWarning(string.Format("Network-Outage files found :: {0}", finalPayloadDataFiles?.Count() > 0), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
                 if (finalPayloadDataFiles.Count() <= 0)
                     return;
 
@@ -61,7 +61,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 //order the files by their last write time
                 finalPayloadDataFiles = finalPayloadDataFiles.OrderBy(item => item.LastWriteTime)?.ToList() ?? new System.Collections.Generic.List<FileInfo>();
                 LOG.Debug(string.Format("Network-Outage files found after '{0}' :: {1}", lastNetworkOutageDatetime, finalPayloadDataFiles?.Count() > 0));
-                _logManager.LogWindowsEventWarning(string.Format("Network-Outage files found after '{0} :: {1}", lastNetworkOutageDatetime, finalPayloadDataFiles?.Count() > 0), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
+                _eventLog.LogWindowsEventWarning(string.Format("Network-Outage files found after '{0} :: {1}", lastNetworkOutageDatetime, finalPayloadDataFiles?.Count() > 0), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
                 if (finalPayloadDataFiles.Count() <= 0)
                     return;
 
