@@ -84,7 +84,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         /// or when the first step throws. Any exception is logged and written to the event log as a
         /// WMI query failure, and records already added before it are still returned.
         /// </summary>
-        public List<NetworkProcessMonitorDataClass> ProcessNetworkProcessMonitorData(INetworkAdapterDataExtractorV2 extractorV3)
+        public List<NetworkProcessMonitorDataClass> ProcessNetworkProcessMonitorData(INetworkAdapterDataExtractorV2 extractorV2)
         {
             PingJitterStats._APP_LATENCY_AND_JITTER[] pingJitterStats;
             List<NetworkProcessMonitorDataClass> monitorDataObject;
@@ -93,7 +93,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 monitorDataObject = new List<NetworkProcessMonitorDataClass>();
                 try
                 {
-                    if (extractorV3 == null) return monitorDataObject;
+                    if (extractorV2 == null) return monitorDataObject;
                     // Treats a map that was never set as empty, so the count check below also
                     // covers the case where no notification has arrived yet.
                     var connectedNetworkPairs = _connectedNetworkPairs ?? new ConcurrentDictionary<string, ConnectedNetworkAdapter>();
@@ -105,7 +105,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     }
                     // Queries WMI only when the cache was cleared; an empty or null result only
                     // logs a warning and does not stop the pass.
-                    if (_networkAdapters == null) _networkAdapters = extractorV3.GetViaWin32NetworkAdapter();
+                    if (_networkAdapters == null) _networkAdapters = extractorV2.GetViaWin32NetworkAdapter();
                     if ((_networkAdapters?.Count ?? 0) <= 0)
                     {
                         LOG.Warn($"No Win32_NetworkAdapter wmi data found.");
@@ -134,7 +134,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                                 JitterSamples = appLatencyJitter.Jitter.ToString(),
                                 LatencySamples = appLatencyJitter.latency.ToString(),
                                 SamplePoints = 1,
-                                NetworkNameHash = extractorV3.GetSsidSha256Hash(ssid)
+                                NetworkNameHash = extractorV2.GetSsidSha256Hash(ssid)
                             };
                             monitorDataObject.Add(networkProcessMonitorDataClass);
                             LOG.Debug("NetworkProcessMonitorData Data Collected:: " + networkProcessMonitorDataClass.ToString());
