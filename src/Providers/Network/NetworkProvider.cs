@@ -294,9 +294,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         /// </summary>
         private WlanInterface GetLanInterface(string description)
         {
-            WlanClient centro = new WlanClient();
+            WlanClient client = new WlanClient();
             WlanInterface _currentLANConnection = null;
-            foreach (WlanClient.WlanInterface wlanInterface in centro.Interfaces)
+            foreach (WlanClient.WlanInterface wlanInterface in client.Interfaces)
             {
                 if (wlanInterface.InterfaceDescription.Equals(description))
                 {
@@ -314,9 +314,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         /// </summary>
         private Wlan.WlanConnectionAttributes? GetCurrentWirelessConnection(string networkDescription)
         {
-            WlanClient centro = new WlanClient();
+            WlanClient client = new WlanClient();
             Wlan.WlanConnectionAttributes? wlanAttributes = null;
-            foreach (WlanClient.WlanInterface wlanInterface in centro.Interfaces)
+            foreach (WlanClient.WlanInterface wlanInterface in client.Interfaces)
             {
                 if (!wlanInterface.InterfaceDescription.Equals(networkDescription))
                 {
