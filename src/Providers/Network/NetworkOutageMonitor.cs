@@ -148,8 +148,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     if (message == null) { LOG.Debug($"No MonitorModel found to process, skip.."); return; }
                     NetworkOutageEventModel model = message as NetworkOutageEventModel;
                     if (model == null) { LOG.Warn("NetworkOutageEventModel instance can't be NULL/Empty"); return; }
-                    var transactionEvent = model?.OutageTransaction;
-                    LOG.Debug($"Network outage of type '{model?.OutageEventType}' for transaction id '{transactionEvent?.TransactionID}'");
+                    var transactionEvent = model.OutageTransaction;
+                    LOG.Debug($"Network outage of type '{model.OutageEventType}' for transaction id '{transactionEvent?.TransactionID}'");
                     // Only Disconnected and Connected are acted on; any other event type is
                     // dropped silently.
                     if (model.OutageEventType == NetworkOutageEventTypeEnum.Disconnected) { StoreNetworkOutageEvent(model, transactionEvent, message.EventTime); }
@@ -179,7 +179,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     // Outage length in milliseconds. Example: disconnect at 10:00:00.000 and
                     // reconnect at 10:00:04.250 give 4250.
                     outageDC.DisconnectionTime = (uint)(eventTime - outageDC.DateTime).TotalMilliseconds;
-                    LOG.Info($"TimeSpan.FromSeconds(2).TotalMilliseconds :'{TimeSpan.FromSeconds(3).TotalMilliseconds}' outageDC.DisconnectionTime: [{outageDC.DisconnectionTime}]");
+                    LOG.Info($"TimeSpan.FromSeconds(3).TotalMilliseconds :'{TimeSpan.FromSeconds(3).TotalMilliseconds}' outageDC.DisconnectionTime: [{outageDC.DisconnectionTime}]");
                     // Strictly greater than 3000 ms, so an outage of exactly 3 seconds is not
                     // reported.
                     if (outageDC.DisconnectionTime > TimeSpan.FromSeconds(3).TotalMilliseconds)
@@ -189,7 +189,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                         LOG.Debug($"Network outage final payload has valid data -> '{isValidPayload}'");
                         if (isValidPayload)
                         {
-                            FileInfo outageFinalPayloadFi = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageFinalPayloadData, $"{transactionEvent?.TransactionID}{".dat"}"));
+                            FileInfo outageFinalPayloadFi = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageFinalPayloadData, $"{transactionEvent?.TransactionID}.dat"));
                             bool isPayloadStored = FileSystemUtils.WriteLine(outageFinalPayloadFi, payload.ToString(), false, true, false);
                             LOG.Info($"Network outage final-payload at '{outageFinalPayloadFi}' saved status [{isPayloadStored}]");
                         }
@@ -255,7 +255,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     // Without a transaction the snapshot is built and logged but not stored, since
                     // no reconnect could pair with it.
                     if (transactionEvent == null) { break; }
-                    FileInfo outageSnapshotFile = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageSnapshotData, $"{transactionEvent?.TransactionID}{".dat"}"));
+                    FileInfo outageSnapshotFile = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageSnapshotData, $"{transactionEvent?.TransactionID}.dat"));
                     bool isDataStored = FileSystemUtils.WriteLine(outageSnapshotFile, JsonConvert.SerializeObject(outageDC, Formatting.Indented), false, true, false);
                     LOG.Info($"Network outage sanpshot at '{outageSnapshotFile}' saved status [{isDataStored}]");
                     // Only the first matching adapter is recorded. If none match, no snapshot is
