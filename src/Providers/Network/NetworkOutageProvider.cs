@@ -41,7 +41,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
 
             try
             {
-                var finalPayloadDataFolderPath = new DirectoryInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageFinalPayloadData));
+                var finalPayloadDataFolderPath = new DirectoryInfo(TouchpointAnalyticsClientConstants.NetworkOutageFinalPayloadData);
                 var isFolderExists = finalPayloadDataFolderPath != null && finalPayloadDataFolderPath.Exists;
                 LOG.Debug(string.Format("'{0}' file found :: [{1}]", finalPayloadDataFolderPath, isFolderExists));
                 _eventLog.LogWindowsEventWarning(string.Format("OutageFpayLoadDir found :: {0}", finalPayloadDataFolderPath), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
@@ -49,7 +49,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     return;
 
                 // GetFiles is not recursive, so outage files in subfolders are ignored.
-                var finalPayloadDataFiles = (finalPayloadDataFolderPath.GetFiles() ?? new FileInfo[0]).ToList();
+                var finalPayloadDataFiles = finalPayloadDataFolderPath.GetFiles().ToList();
                 LOG.Debug(string.Format("Network-Outage files found :: {0}", finalPayloadDataFiles?.Count() > 0));
                 _eventLog.LogWindowsEventWarning(string.Format("Network-Outage files found :: {0}", finalPayloadDataFiles?.Count() > 0), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
                 if (finalPayloadDataFiles.Count() <= 0)
@@ -59,7 +59,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 var lastNetworkOutageDatetime = ReadLastNetworkOutageDatetime(providerStateFile);
 
                 //order the files by their last write time
-                finalPayloadDataFiles = finalPayloadDataFiles.OrderBy(item => item.LastWriteTime)?.ToList() ?? new System.Collections.Generic.List<FileInfo>();
+                finalPayloadDataFiles = finalPayloadDataFiles.OrderBy(item => item.LastWriteTime).ToList();
                 LOG.Debug(string.Format("Network-Outage files found after '{0}' :: {1}", lastNetworkOutageDatetime, finalPayloadDataFiles?.Count() > 0));
                 _eventLog.LogWindowsEventWarning(string.Format("Network-Outage files found after '{0} :: {1}", lastNetworkOutageDatetime, finalPayloadDataFiles?.Count() > 0), WindowsEventCodes.NetworkOutageFpayLoadDir_Found_Event);
                 if (finalPayloadDataFiles.Count() <= 0)

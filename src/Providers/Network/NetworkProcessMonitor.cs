@@ -147,7 +147,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     LOG.Error(message, exception);
                     _eventLog.LogWindowsEventError(message, WindowsEventCodes.NetworkProcessMonitorProviderWMIQueryFailureError);
                 }
-                return monitorDataObject ?? new List<NetworkProcessMonitorDataClass>();
+                return monitorDataObject;
             }
         }
         /// <summary>
