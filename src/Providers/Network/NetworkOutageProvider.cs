@@ -33,7 +33,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         public override Type DataClassType => typeof(NetworkOutageDataClass);
         public override WindowsEventCodes DefaultErrorCode { get { return WindowsEventCodes.NetworkOutageProviderCoreErrorCode; } }
         
-        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassCollector)
         {
             // variables
             var outageDataClasses = new System.Collections.Generic.List<NetworkOutageDataClass>();
@@ -139,7 +139,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
             }
 
             // send data to collector (unless we didn't find data)
-            base.CollectDataClasses<NetworkOutageDataClass>(outageDataClasses, dataClassColector);
+            base.CollectDataClasses<NetworkOutageDataClass>(outageDataClasses, dataClassCollector);
         }
 
         /// <summary>

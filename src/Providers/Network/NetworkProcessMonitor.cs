@@ -75,7 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         /// Run.
         /// </summary>
         [ExcludeFromCodeCoverage]
-        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassCollector)
         {
 
         }

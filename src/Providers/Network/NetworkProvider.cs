@@ -135,7 +135,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
         /// </summary>
         private Dictionary<string, string> UnknownNetworkIntTypes()
         {
-            Dictionary<String, String> _unkownNetworkInterfaceTypes = new Dictionary<string, string>() { { "53", "OpenVPNConnection" }, { "160", "USBConnection" } };
+            Dictionary<String, String> _unknownNetworkInterfaceTypes = new Dictionary<string, string>() { { "53", "OpenVPNConnection" }, { "160", "USBConnection" } };
             try
             {
                 var UnknownNetworkIntTypes = Commons.Configuration.TaConfigurationFile.Instance.ReadObject("Network.UnkownNetworkTypes");
@@ -143,12 +143,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 {
                     return JObject.FromObject(UnknownNetworkIntTypes).ToObject<Dictionary<String, String>>();
                 }
-                return _unkownNetworkInterfaceTypes;
+                return _unknownNetworkInterfaceTypes;
             }
             catch (Exception e) { LOG.Debug(String.Format("Exception getting supported NetworkInterface : {0}", e)); }
             // Reached only after an exception, when the built-in entries are logged and returned.
-            LOG.Debug("Supported Networkinterface : " + string.Join(",", _unkownNetworkInterfaceTypes));
-            return _unkownNetworkInterfaceTypes;
+            LOG.Debug("Supported Networkinterface : " + string.Join(",", _unknownNetworkInterfaceTypes));
+            return _unknownNetworkInterfaceTypes;
         }
 
         /// <summary>
