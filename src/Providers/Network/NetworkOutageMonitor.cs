@@ -155,7 +155,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     if (model.OutageEventType == NetworkOutageEventTypeEnum.Disconnected) { StoreNetworkOutageEvent(model, transactionEvent, message.EventTime); }
                     else if (model.OutageEventType == NetworkOutageEventTypeEnum.Connected) { StoreNetworkOutageFinalPayload(transactionEvent, message.EventTime); }
                 }
-                catch (Exception e) { LOG?.Warn($"Error in [ProcessMessage]. Exception :: {e}"); }
+                catch (Exception e) { LOG.Warn($"Error in [ProcessMessage]. Exception :: {e}"); }
             }
         }
 
@@ -202,7 +202,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                 FileSystemUtils.DeleteFile(outageFi);
                 LOG.Debug("Network final-payload process snapshot exit..");
             }
-            catch (Exception ex) { LOG?.Warn($"Error in [StoreNetworkOutageFinalPayload]. Exception :: {ex}"); }
+            catch (Exception ex) { LOG.Warn($"Error in [StoreNetworkOutageFinalPayload]. Exception :: {ex}"); }
         }
 
         private void StoreNetworkOutageEvent(NetworkOutageEventModel eventModel, NetworkOutageTransaction transactionEvent, DateTime eventTime)
@@ -257,14 +257,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     if (transactionEvent == null) { break; }
                     FileInfo outageSnapshotFile = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageSnapshotData, $"{transactionEvent?.TransactionID}.dat"));
                     bool isDataStored = FileSystemUtils.WriteLine(outageSnapshotFile, JsonConvert.SerializeObject(outageDC, Formatting.Indented), false, true, false);
-                    LOG.Info($"Network outage sanpshot at '{outageSnapshotFile}' saved status [{isDataStored}]");
+                    LOG.Info($"Network outage snapshot at '{outageSnapshotFile}' saved status [{isDataStored}]");
                     // Only the first matching adapter is recorded. If none match, no snapshot is
                     // written.
                     break;
                 }
                 LOG.Debug("Network Outage snapshot process exit..");
             }
-            catch (Exception e) { LOG?.Warn($"Error in [StoreNetworkOutageEvent]. Exception :: {e}"); }
+            catch (Exception e) { LOG.Warn($"Error in [StoreNetworkOutageEvent]. Exception :: {e}"); }
         }
     }
 }
