@@ -255,7 +255,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.Network
                     // Without a transaction the snapshot is built and logged but not stored, since
                     // no reconnect could pair with it.
                     if (transactionEvent == null) { break; }
-                    FileInfo outageSnapshotFile = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageSnapshotData, $"{transactionEvent?.TransactionID}.dat"));
+                    FileInfo outageSnapshotFile = new FileInfo(Path.Combine(TouchpointAnalyticsClientConstants.NetworkOutageSnapshotData, $"{transactionEvent.TransactionID}.dat"));
                     bool isDataStored = FileSystemUtils.WriteLine(outageSnapshotFile, JsonConvert.SerializeObject(outageDC, Formatting.Indented), false, true, false);
                     LOG.Info($"Network outage snapshot at '{outageSnapshotFile}' saved status [{isDataStored}]");
                     // Only the first matching adapter is recorded. If none match, no snapshot is
